@@ -6,7 +6,7 @@ using Enterprise.Common.XmlSerialization;
 using Enterprise.Configuration;
 using Enterprise.Configuration.Cryptography;
 using Enterprise.Installation.CustomActions.Actions;
-using Enterprise.Resources.Localizing;
+using Enterprise.Common.Localizing;
 using Microsoft.Deployment.WindowsInstaller;
 using ILogger = Enterprise.Common.Logging.ILogger;
 

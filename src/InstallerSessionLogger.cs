@@ -48,18 +48,13 @@ namespace Enterprise.Installation.CustomActions
 
         private static string EscapeSpecialSymbols(string message)
         {
-            var specialSymbols = new[] { "[", "]" };
-
-            return specialSymbols.Aggregate(
-                message,
-                (current, specialSymbol) => current.Replace(specialSymbol, "[\\" + specialSymbol + "]"));
+            return string.Concat(message.Select(symbol => symbol == '[' || symbol == ']' ? "[\\" + symbol + "]" : symbol.ToString()));
         }
 
         private static string TimeStamp
         {
-            // "hh" is a 12-hour clock without AM or PM, so the morning and afternoon cannot be
-            // told apart; FFF omits trailing zeros.
-            get { return DateTime.Now.ToString("hh:mm:ss.FFF", CultureInfo.InvariantCulture); }
+            // FFF omits trailing zeros.
+            get { return DateTime.Now.ToString("HH:mm:ss.FFF", CultureInfo.InvariantCulture); }
         }
     }
 }

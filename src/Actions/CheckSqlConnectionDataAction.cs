@@ -3,11 +3,9 @@ using System.Net;
 using Enterprise.Common;
 using Enterprise.Common.DatabaseAccess;
 using Enterprise.Common.Helpers.Win32;
-using Enterprise.Common.IO;
 using Enterprise.Common.Localizing;
 using Enterprise.Common.Logging;
 using Enterprise.Common.Network;
-using Enterprise.Installation.EnterpriseProducts;
 using Microsoft.Deployment.WindowsInstaller;
 
 namespace Enterprise.Installation.CustomActions.Actions

@@ -33,6 +33,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 
 		public ActionResult Run()
 		{
+			DebugHelper.AttachDebuggerIfRequired();
 			Log($"Start custom action execution: {GetType()}");
 
 			if (InstallerEnvironment.UserInteractionPerformer.InstallationInterrupted)

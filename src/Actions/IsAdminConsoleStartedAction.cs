@@ -33,7 +33,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 					// Only OK sets keepAskingUser, which checks again;
 					// SilentUserConfirmationMode.DoNotConfirm stops the loop when the run is
 					// silent.
-					InstallerEnvironment.UserInteractionPerformer.ConfirmWithUser(SessionManager.AdminConsoleStartedErrorDlgText, () => keepAskingUser = true, InstallerMessageBoxButtons.OkCancel,
+					InstallerEnvironment.UserInteractionPerformer.ConfirmWithUser(SessionManager.AdminConsoleStartedErrorDlgText, () => keepAskingUser = true, () => { }, InstallerMessageBoxButtons.OkCancel,
 																				  InstallerMessageBoxIcon.Exclamation, SilentUserConfirmationMode.DoNotConfirm);
 				}
 				catch (InstallCanceledException exception)

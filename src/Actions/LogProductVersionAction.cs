@@ -1,5 +1,3 @@
-using Enterprise.Installation.CustomActions.Configuration;
-
 namespace Enterprise.Installation.CustomActions.Actions
 {
     using Enterprise.Common.Logging;

@@ -2,7 +2,6 @@ using System;
 using Enterprise.Common;
 using Enterprise.Common.DatabaseAccess;
 using Enterprise.Common.Helpers.Win32;
-using Enterprise.Common.IO;
 using Enterprise.Common.Localizing;
 using Enterprise.Common.Logging;
 using Microsoft.Deployment.WindowsInstaller;

@@ -423,6 +423,10 @@ namespace Enterprise.Installation.CustomActions.Actions
 
 		protected void AssertNotScheduledInstallRunMode()
 		{
+			if (IsScheduled)
+			{
+				throw new InvalidOperationException("Session properties are not available in a scheduled (deferred) run.");
+			}
 		}
 
 		internal bool IsScheduledCommitOrRollback

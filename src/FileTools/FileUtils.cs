@@ -121,7 +121,7 @@ namespace Enterprise.Installation.CustomActions.FileTools
 		}
 
 		/// <summary>
-		/// Only Rethrow propagates; any other policy swallows the exception and moves on.
+		/// Only Throw propagates; any other policy swallows the exception and moves on.
 		/// </summary>
 		private static void ExecuteAction(Action action, Func<Exception, FileOperationExceptionHandlingPolicy> exceptionHandler)
 		{
@@ -133,7 +133,7 @@ namespace Enterprise.Installation.CustomActions.FileTools
 			{
 				var exceptionHandlingPolicy = exceptionHandler(exception);
 
-				if (exceptionHandlingPolicy == FileOperationExceptionHandlingPolicy.Rethrow)
+				if (exceptionHandlingPolicy == FileOperationExceptionHandlingPolicy.Throw)
 				{
 					throw;
 				}
