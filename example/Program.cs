@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Enterprise.Common;
 using Enterprise.Installation.CustomActions;
 using Enterprise.Installation.CustomActions.Actions;
 using Enterprise.Resources.Localizing;
@@ -58,7 +59,11 @@ namespace Example
 
             var result = Run(session, Actions[args[1]]);
             Console.WriteLine("Result: " + result);
-            session["CustomActionData"] = null;
+            if (phase != null)
+            {
+                session["CustomActionData"] = null;
+            }
+
             WriteSession(args[0], session);
             return result == ActionResult.Success ? 0 : 1;
         }
@@ -68,11 +73,21 @@ namespace Example
         /// </summary>
         public static ActionResult Run(Session session, Func<IInstallerEnvironment, Func<ActionResult>> createAction)
         {
+            return Run(session, createAction, (servicesFactory, installerSession) =>
+                servicesFactory.CreateInstallationProgressConsumer<DemoActionProperties>(session, new SessionManager { Session = installerSession }));
+        }
+
+        /// <summary>
+        /// The same with the progress consumer that <paramref name="createProgressConsumer"/> gives.
+        /// </summary>
+        public static ActionResult Run(Session session, Func<IInstallerEnvironment, Func<ActionResult>> createAction,
+            Func<InstallerServicesFactory, InstallerSession, IInstallationProgressConsumer> createProgressConsumer)
+        {
             using (var servicesFactory = new InstallerServicesFactory())
             {
                 var installerSession = new InstallerSession(session);
                 var logger = servicesFactory.CreateLogger(session);
-                var progressConsumer = servicesFactory.CreateInstallationProgressConsumer<DemoActionProperties>(session, new SessionManager { Session = installerSession });
+                var progressConsumer = createProgressConsumer(servicesFactory, installerSession);
                 var resourceProviderFactory = new ResourceProviderFactory();
                 var environment = new InstallerEnvironment(installerSession, logger, progressConsumer, resourceProviderFactory,
                     resourceProviderFactory.CreateResourceProvider(CultureInfo.InvariantCulture));
