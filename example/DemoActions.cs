@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using Enterprise.Installation.CustomActions;
 using Enterprise.Installation.CustomActions.Actions;
@@ -9,6 +10,11 @@ namespace Example
     /// </summary>
     public class DemoActionProperties : CommonActionProperties
     {
+        public bool IsAdminConsoleInstalled { get; set; }
+
+        public bool IsDatabaseInstalled { get; set; }
+
+        public int ServicePort { get; set; }
     }
 
     /// <summary>
@@ -17,6 +23,9 @@ namespace Example
     public class DemoSaveAggregatedActionPropertiesAction : SaveAggregatedActionPropertiesAction<SessionManager, DemoActionProperties, IInstallerEnvironment>
     {
         public const string ServiceFeature = "Service";
+        public const string AdminConsoleFeature = "AdminConsole";
+        public const string DatabaseFeature = "Database";
+        public const int DefaultServicePort = 13291;
 
         public DemoSaveAggregatedActionPropertiesAction(IInstallerEnvironment installerEnvironment)
             : base(installerEnvironment)
@@ -25,11 +34,19 @@ namespace Example
 
         protected override void FillProperties(DemoActionProperties properties)
         {
-            properties.IsServiceInstalled = InstallerEnvironment.Session.Features
-                .Any(feature => feature.Name == ServiceFeature && IsFeatureActive(properties.InstallationMode, feature));
+            properties.IsServiceInstalled = IsFeatureActive(properties.InstallationMode, ServiceFeature);
+            properties.IsAdminConsoleInstalled = IsFeatureActive(properties.InstallationMode, AdminConsoleFeature);
+            properties.IsDatabaseInstalled = IsFeatureActive(properties.InstallationMode, DatabaseFeature);
+            var servicePort = InstallerEnvironment.Session["SERVICE_PORT"];
+            properties.ServicePort = string.IsNullOrEmpty(servicePort) ? DefaultServicePort : int.Parse(servicePort, CultureInfo.InvariantCulture);
             properties.SqlServer = SessionManager.SqlServerName;
             properties.DatabaseName = SessionManager.MainDatabaseName;
             properties.SqlAdditionalConnectionParameters = SessionManager.SqlAdditionalConnectionParameters;
+        }
+
+        private bool IsFeatureActive(InstallationMode installationMode, string featureName)
+        {
+            return InstallerEnvironment.Session.Features.Any(feature => feature.Name == featureName && IsFeatureActive(installationMode, feature));
         }
     }
 

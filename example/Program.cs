@@ -29,6 +29,12 @@ namespace Example
                 { "IsAdminConsoleStarted", environment => new IsAdminConsoleStartedAction(environment).Run },
                 { "SaveAggregatedActionProperties", environment => new DemoSaveAggregatedActionPropertiesAction(environment).Run },
                 { "UnregisterSolvenoPlugin", environment => new DemoUnregisterPluginAction(environment).Run },
+                { "CheckSqlConnectionData", environment => new CheckSqlConnectionDataAction(environment, DemoCreateSqlDatabaseStep.CurrentVersionTable).Run },
+                { "ProcessWatchdogAccountSettings", environment => new ProcessWatchdogAccountSettingsAction<IInstallerEnvironment>(environment).Run },
+                { "SelectServiceAccount", environment => new SelectServiceAccountAction(environment).Run },
+                { "SelectSqlAccountUser", environment => new SelectSqlAccountUserAction(environment).Run },
+                { "SelectSqlServer", environment => new SelectSqlServerAction(environment).Run },
+                { "AggregatedAction", environment => new DemoAggregatedAction(environment).Run },
             };
 
         public static int Main(string[] args)
@@ -44,17 +50,7 @@ namespace Example
             var phase = args.Length > 2 ? args[2] : null;
             if (phase != null)
             {
-                // A deferred action gets its data as CustomActionData and runs scheduled, as the engine runs it.
-                session["CustomActionData"] = session["AGGREGATED_ACTION_PROPERTIES"];
-                session.RunModes.Add(InstallRunMode.Scheduled);
-                if (phase == "rollback")
-                {
-                    session.RunModes.Add(InstallRunMode.Rollback);
-                }
-                else if (phase == "commit")
-                {
-                    session.RunModes.Add(InstallRunMode.Commit);
-                }
+                ScheduleDeferred(session, phase);
             }
 
             var result = Run(session, Actions[args[1]]);
@@ -66,6 +62,24 @@ namespace Example
 
             WriteSession(args[0], session);
             return result == ActionResult.Success ? 0 : 1;
+        }
+
+        /// <summary>
+        /// Prepares the session for a deferred action, as the engine does: the action gets its data as
+        /// CustomActionData and runs scheduled, in the rollback or commit phase where one is named.
+        /// </summary>
+        public static void ScheduleDeferred(Session session, string phase)
+        {
+            session["CustomActionData"] = session["AGGREGATED_ACTION_PROPERTIES"];
+            session.RunModes.Add(InstallRunMode.Scheduled);
+            if (phase == "rollback")
+            {
+                session.RunModes.Add(InstallRunMode.Rollback);
+            }
+            else if (phase == "commit")
+            {
+                session.RunModes.Add(InstallRunMode.Commit);
+            }
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Xml.Serialization;
 using Enterprise.Common.Helpers;
 using Enterprise.Installation.CustomActions.Actions;
 using Example;
@@ -93,16 +92,14 @@ namespace Enterprise.Installation.CustomActions.Tests
         [Fact]
         public void SaveAggregatedActionPropertiesStoresThePasswordAndLogsItMasked()
         {
-            using (var installation = new TestInstallation("INSTALLDIR=/opt/demo", "SERVICE_ACCOUNT_DLG_USER_TYPE=UserAccount", "SERVICE_ACCOUNT_DLG_USER=CORP\\svc",
+            using (var installation = new TestInstallation("SERVICE_ACCOUNT_DLG_USER_TYPE=UserAccount", "SERVICE_ACCOUNT_DLG_USER=CORP\\svc",
                 "SERVICE_ACCOUNT_DLG_PASSWORD=Secret#1"))
             {
                 installation.Session.Features.Add(new FeatureInfo(DemoSaveAggregatedActionPropertiesAction.ServiceFeature, InstallState.Absent, InstallState.Local));
-                Assert.Equal(ActionResult.Success, installation.Run(environment => new DemoSaveAggregatedActionPropertiesAction(environment).Run));
-
-                var properties = Deserialize(installation.Session["AGGREGATED_ACTION_PROPERTIES"]);
+                var properties = installation.SaveProperties();
                 Assert.Equal("Secret#1", properties.ServiceAccount.Password);
                 Assert.Equal("CORP\\svc", properties.ServiceAccount.GetSamCompatibleName());
-                Assert.Equal("/opt/demo", properties.InstallationPath);
+                Assert.Equal(installation.InstallDir, properties.InstallationPath);
                 Assert.True(properties.IsServiceInstalled);
                 Assert.True(Directory.Exists(properties.TempFolder));
                 Assert.Contains("<Password>********</Password>", installation.Log);
@@ -134,14 +131,6 @@ namespace Enterprise.Installation.CustomActions.Tests
                 {
                     RegistryHelper.LocalMachine32.DeleteSubKeyTree(@"SOFTWARE\DaldarioLab");
                 }
-            }
-        }
-
-        internal static DemoActionProperties Deserialize(string serialized)
-        {
-            using (var reader = new StringReader(serialized))
-            {
-                return (DemoActionProperties)new XmlSerializer(typeof(DemoActionProperties)).Deserialize(reader);
             }
         }
     }

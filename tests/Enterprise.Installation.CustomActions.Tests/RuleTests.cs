@@ -21,9 +21,7 @@ namespace Enterprise.Installation.CustomActions.Tests
         {
             using (var installation = new TestInstallation(properties))
             {
-                Assert.Equal(ActionResult.Success, installation.Run(environment => new DemoSaveAggregatedActionPropertiesAction(environment).Run));
-
-                var saved = ImmediateActionTests.Deserialize(installation.Session["AGGREGATED_ACTION_PROPERTIES"]);
+                var saved = installation.SaveProperties();
                 Assert.Equal(expectedMode, saved.InstallationMode);
                 Assert.Equal(expectedPreviousVersion, saved.PreviousInstalledVersionString);
             }

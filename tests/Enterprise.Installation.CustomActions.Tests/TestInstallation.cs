@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using Enterprise.Installation.CustomActions;
 using Example;
 using Microsoft.Deployment.WindowsInstaller;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -24,10 +26,22 @@ namespace Enterprise.Installation.CustomActions.Tests
                 .GroupBy(property => property[0])
                 .ToDictionary(group => group.Key, group => group.Last()[1]));
             Session["MsiLogFileLocation"] = Path.Combine(Folder, "install.log");
+            Session["INSTALLDIR"] = Session["INSTALLDIR"].Length > 0 ? Session["INSTALLDIR"] : InstallDir;
+            Session["DATADIR"] = DataDir;
             Session.Input = new StringReader(string.Empty);
         }
 
         public Session Session { get; }
+
+        public string InstallDir
+        {
+            get { return Path.Combine(Folder, "install"); }
+        }
+
+        public string DataDir
+        {
+            get { return Path.Combine(Folder, "data"); }
+        }
 
         public string Folder { get; }
 
@@ -44,6 +58,38 @@ namespace Enterprise.Installation.CustomActions.Tests
             }
 
             return this;
+        }
+
+        public TestInstallation Feature(string name, InstallState currentState, InstallState requestState)
+        {
+            Session.Features.Add(new FeatureInfo(name, currentState, requestState));
+            return this;
+        }
+
+        public DemoActionProperties SaveProperties()
+        {
+            Assert.Equal(ActionResult.Success, Run(environment => new DemoSaveAggregatedActionPropertiesAction(environment).Run));
+            using (var reader = new StringReader(Session["AGGREGATED_ACTION_PROPERTIES"]))
+            {
+                return (DemoActionProperties)new XmlSerializer(typeof(DemoActionProperties)).Deserialize(reader);
+            }
+        }
+
+        /// <summary>
+        /// Runs the demo aggregated action deferred, in the phase given, as the engine does.
+        /// </summary>
+        public ActionResult RunDeferred(string phase)
+        {
+            Program.ScheduleDeferred(Session, phase);
+            try
+            {
+                return Run(environment => new DemoAggregatedAction(environment).Run);
+            }
+            finally
+            {
+                Session.RunModes.Clear();
+                Session["CustomActionData"] = null;
+            }
         }
 
         public ActionResult Run(Func<IInstallerEnvironment, Func<ActionResult>> createAction)
