@@ -203,7 +203,7 @@ namespace Enterprise.Common.Network
 {
     public static class ServerNameExtensions
     {
-        private static readonly string[] LocalServerNameAliases = { ".", "(local)", "localhost", "127.0.0.1", "::1" };
+        private static readonly string[] LocalServerNameAliases = { ".", "(local)", "localhost" };
 
         /// <summary>
         /// Takes the host out of a SQL Server name such as "tcp:host\instance,port".

@@ -3,10 +3,12 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceProcess;
+using System.Threading;
 
 namespace Enterprise.Common
 {
@@ -232,7 +234,7 @@ namespace Enterprise.Common.ServiceInfrastructure
 
             try
             {
-                _serviceHost.Open(timeout);
+                RunOnOwnThread(() => _serviceHost.Open(timeout));
             }
             catch (SocketException exception) when (exception.SocketErrorCode == SocketError.AddressAlreadyInUse)
             {
@@ -245,13 +247,32 @@ namespace Enterprise.Common.ServiceInfrastructure
 
         public void Dispose()
         {
-            if (_serviceHost.State == CommunicationState.Opened)
+            RunOnOwnThread(_serviceHost.State == CommunicationState.Opened ? (Action)_serviceHost.Close : _serviceHost.Abort);
+        }
+
+        /// <summary>
+        /// Mono's WCF leaves an ambient transaction on the thread that opens and closes a host; on a thread of
+        /// its own it does not reach the caller's later work (SqlClient would enlist in it).
+        /// </summary>
+        private static void RunOnOwnThread(Action action)
+        {
+            Exception exception = null;
+            var thread = new Thread(() =>
             {
-                _serviceHost.Close();
-            }
-            else
+                try
+                {
+                    action();
+                }
+                catch (Exception caught)
+                {
+                    exception = caught;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (exception != null)
             {
-                _serviceHost.Abort();
+                ExceptionDispatchInfo.Capture(exception).Throw();
             }
         }
     }
