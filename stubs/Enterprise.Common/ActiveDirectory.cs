@@ -116,9 +116,10 @@ namespace Enterprise.Common.ActiveDirectory
         {
             get
             {
-                var domainPath = DirectoryStandIn.DomainPath;
-                Guard.CheckFalse(domainPath == null, () => new ActiveDirectoryPermissionsException("This machine is in no domain."));
-                return domainPath;
+                using (var domain = _directoryEntryFactory.CreateDirectoryEntry(DirectoryStandIn.DomainPath ?? string.Empty))
+                {
+                    return domain.GetDistinguishedName();
+                }
             }
         }
 

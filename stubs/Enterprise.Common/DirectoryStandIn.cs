@@ -1,7 +1,13 @@
-// Stand-in for Active Directory behind DirectoryEntryFactory: present only when the setting
-// DIRECTORY_STANDIN_DOMAIN names a domain (e.g. DC=corp,DC=test). Not a directory server; see the README.
+// Stand-in for Active Directory behind DirectoryEntryFactory: an in-memory directory, present only when the
+// setting DIRECTORY_STANDIN_DOMAIN names a domain (e.g. DC=corp,DC=test). It holds the domain root, CN=Users
+// with the current user, CN=Computers with this machine's computer object, and what the installer adds;
+// entries have multi-valued properties, a SID and the access rules that SetAccess gives them, and changes
+// take effect on CommitChanges. Not a directory server; see the README.
 using System;
 using System.Collections.Generic;
+using System.DirectoryServices;
+using System.Linq;
+using System.Security.Principal;
 
 namespace Enterprise.Common.ActiveDirectory
 {
@@ -11,6 +17,11 @@ namespace Enterprise.Common.ActiveDirectory
     {
         public const string DomainSetting = "DIRECTORY_STANDIN_DOMAIN";
 
+        private static readonly Dictionary<string, Dictionary<string, StoredEntry>> Domains =
+            new Dictionary<string, Dictionary<string, StoredEntry>>(StringComparer.OrdinalIgnoreCase);
+
+        private static int _nextRelativeId = 1100;
+
         public static string DomainPath
         {
             get
@@ -19,6 +30,87 @@ namespace Enterprise.Common.ActiveDirectory
                 return string.IsNullOrEmpty(domainPath) ? null : domainPath;
             }
         }
+
+        /// <summary>
+        /// The entries of the domain named by the setting, by distinguished name.
+        /// </summary>
+        public static Dictionary<string, StoredEntry> Entries
+        {
+            get
+            {
+                var domainPath = DomainPath;
+                if (domainPath == null)
+                {
+                    throw new DirectoryServicesCOMException("The specified domain either does not exist or could not be contacted.");
+                }
+
+                lock (Domains)
+                {
+                    Dictionary<string, StoredEntry> entries;
+                    if (!Domains.TryGetValue(domainPath, out entries))
+                    {
+                        Domains.Add(domainPath, entries = new Dictionary<string, StoredEntry>(StringComparer.OrdinalIgnoreCase));
+                        foreach (var entry in new[]
+                        {
+                            CreateEntry(domainPath, "domainDNS"),
+                            CreateEntry("CN=Users," + domainPath, "container"),
+                            CreateEntry("CN=Computers," + domainPath, "container"),
+                            CreateEntry($"CN={Environment.MachineName},CN=Computers,{domainPath}", "computer"),
+                            CreateEntry($"CN={Environment.UserName},CN=Users,{domainPath}", "user"),
+                        })
+                        {
+                            entries.Add(entry.DistinguishedName, entry);
+                        }
+                    }
+
+                    return entries;
+                }
+            }
+        }
+
+        public static StoredEntry CreateEntry(string distinguishedName, string schemaClassName)
+        {
+            lock (Domains)
+            {
+                return new StoredEntry(distinguishedName, schemaClassName, new SecurityIdentifier("S-1-5-21-1000-2000-3000-" + _nextRelativeId++));
+            }
+        }
+    }
+
+    internal sealed class StoredEntry
+    {
+        public StoredEntry(string distinguishedName, string schemaClassName, SecurityIdentifier sid)
+        {
+            DistinguishedName = distinguishedName;
+            SchemaClassName = schemaClassName;
+            Sid = sid;
+        }
+
+        public string DistinguishedName { get; }
+
+        public string SchemaClassName { get; }
+
+        public SecurityIdentifier Sid { get; }
+
+        public Dictionary<string, List<AdPropertyValue>> Properties { get; set; } = new Dictionary<string, List<AdPropertyValue>>(StringComparer.OrdinalIgnoreCase);
+
+        public List<DirectoryAccessRule> AccessRules { get; set; } = new List<DirectoryAccessRule>();
+    }
+
+    public sealed class DirectoryAccessRule
+    {
+        public DirectoryAccessRule(SecurityIdentifier sid, ActiveDirectoryAccess access, ActiveDirectorySecurityInheritance inheritance)
+        {
+            Sid = sid;
+            Access = access;
+            Inheritance = inheritance;
+        }
+
+        public SecurityIdentifier Sid { get; }
+
+        public ActiveDirectoryAccess Access { get; }
+
+        public ActiveDirectorySecurityInheritance Inheritance { get; }
     }
 
     public class DirectoryEntryFactory : IDirectoryEntryFactory
@@ -32,17 +124,158 @@ namespace Enterprise.Common.ActiveDirectory
 
         public IDirectoryEntry CreateDirectoryEntry(string ldapPath)
         {
-            throw new NotSupportedException("The Active Directory stand-in is not written yet.");
+            var distinguishedName = ldapPath.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase) ? ldapPath.Substring(7) : ldapPath;
+            StoredEntry entry;
+            lock (DirectoryStandIn.Entries)
+            {
+                if (!DirectoryStandIn.Entries.TryGetValue(distinguishedName, out entry))
+                {
+                    throw new DirectoryServicesCOMException("There is no such object on the server: " + distinguishedName);
+                }
+            }
+
+            return new StandInDirectoryEntry(entry, false);
         }
 
         public IEnumerable<AdObjectInfo> GetGroupsFromAd(string groupName)
         {
-            throw new NotSupportedException("The Active Directory stand-in is not written yet.");
+            _logger.WriteInformation("Looking for the group " + groupName);
+            lock (DirectoryStandIn.Entries)
+            {
+                return DirectoryStandIn.Entries.Values
+                    .Where(entry => entry.SchemaClassName == "group" && entry.Properties.TryGetValue("sAMAccountName", out var names) && names.Any(name => name.GetString().EqualsIgnoreCase(groupName)))
+                    .Select(entry => new AdObjectInfo(entry.DistinguishedName))
+                    .ToList();
+            }
         }
 
         public AdObjectInfo GetCurrentComputerFromAd()
         {
-            throw new NotSupportedException("The Active Directory stand-in is not written yet.");
+            return new AdObjectInfo(CreateDirectoryEntry($"CN={Environment.MachineName},CN=Computers,{DirectoryStandIn.DomainPath}").GetDistinguishedName());
+        }
+    }
+
+    /// <summary>
+    /// An entry of the stand-in directory; its changes (and a new entry itself) are stored on CommitChanges.
+    /// </summary>
+    public sealed class StandInDirectoryEntry : IDirectoryEntry, IAdPropertyCollection, IDirectoryEntryChildren
+    {
+        private readonly StoredEntry _entry;
+        private readonly Dictionary<string, List<AdPropertyValue>> _properties;
+        private readonly List<DirectoryAccessRule> _accessRules;
+        private bool _isNew;
+
+        internal StandInDirectoryEntry(StoredEntry entry, bool isNew)
+        {
+            _entry = entry;
+            _isNew = isNew;
+            _properties = entry.Properties.ToDictionary(pair => pair.Key, pair => pair.Value.ToList(), StringComparer.OrdinalIgnoreCase);
+            _accessRules = entry.AccessRules.ToList();
+        }
+
+        public IAdPropertyCollection Properties
+        {
+            get { return this; }
+        }
+
+        public IDirectoryEntryChildren Children
+        {
+            get { return this; }
+        }
+
+        public IReadOnlyList<DirectoryAccessRule> AccessRules
+        {
+            get { return _entry.AccessRules; }
+        }
+
+        IAdProperty IAdPropertyCollection.this[string propertyName]
+        {
+            get
+            {
+                List<AdPropertyValue> values;
+                if (!_properties.TryGetValue(propertyName, out values))
+                {
+                    _properties.Add(propertyName, values = new List<AdPropertyValue>());
+                }
+
+                return new AdProperty(values);
+            }
+        }
+
+        IDirectoryEntry IDirectoryEntryChildren.Add(string name, string schemaClassName)
+        {
+            return new StandInDirectoryEntry(DirectoryStandIn.CreateEntry(name + "," + _entry.DistinguishedName, schemaClassName), true);
+        }
+
+        public void CommitChanges()
+        {
+            lock (DirectoryStandIn.Entries)
+            {
+                if (_isNew)
+                {
+                    if (DirectoryStandIn.Entries.ContainsKey(_entry.DistinguishedName))
+                    {
+                        throw new DirectoryServicesCOMException("The object already exists: " + _entry.DistinguishedName);
+                    }
+
+                    DirectoryStandIn.Entries.Add(_entry.DistinguishedName, _entry);
+                    _isNew = false;
+                }
+
+                _entry.Properties = _properties.ToDictionary(pair => pair.Key, pair => pair.Value.ToList(), StringComparer.OrdinalIgnoreCase);
+                _entry.AccessRules = _accessRules.ToList();
+            }
+        }
+
+        public SecurityIdentifier GetSecurityIdentifier()
+        {
+            return _entry.Sid;
+        }
+
+        public string GetDistinguishedName()
+        {
+            return _entry.DistinguishedName;
+        }
+
+        public void SetAccess(SecurityIdentifier sid, ActiveDirectoryAccess access, ActiveDirectorySecurityInheritance inheritance)
+        {
+            _accessRules.Add(new DirectoryAccessRule(sid, access, inheritance));
+        }
+
+        /// <summary>
+        /// An in-memory entry holds nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
+
+        private sealed class AdProperty : IAdProperty
+        {
+            private readonly List<AdPropertyValue> _values;
+
+            public AdProperty(List<AdPropertyValue> values)
+            {
+                _values = values;
+            }
+
+            public AdPropertyValue Value
+            {
+                set
+                {
+                    _values.Clear();
+                    _values.Add(value);
+                }
+            }
+
+            public IEnumerable<AdPropertyValue> Values
+            {
+                get { return _values; }
+            }
+
+            public void Add(AdPropertyValue value)
+            {
+                _values.Add(value);
+            }
         }
     }
 }
