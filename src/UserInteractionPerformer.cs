@@ -96,27 +96,13 @@ namespace Enterprise.Installation.CustomActions
             }
         }
 
+        /// <summary>
+        /// The answers have the same names in both enumerations; an answer without a counterpart is None.
+        /// </summary>
         private static InstallerMessageBoxResult ToInstallerMessageBoxResult(MessageResult messageResult)
         {
-            switch (messageResult)
-            {
-                case MessageResult.OK:
-                    return InstallerMessageBoxResult.Ok;
-                case MessageResult.Cancel:
-                    return InstallerMessageBoxResult.Cancel;
-                case MessageResult.Abort:
-                    return InstallerMessageBoxResult.Abort;
-                case MessageResult.Retry:
-                    return InstallerMessageBoxResult.Retry;
-                case MessageResult.Ignore:
-                    return InstallerMessageBoxResult.Ignore;
-                case MessageResult.Yes:
-                    return InstallerMessageBoxResult.Yes;
-                case MessageResult.No:
-                    return InstallerMessageBoxResult.No;
-                default:
-                    return InstallerMessageBoxResult.None;
-            }
+            InstallerMessageBoxResult result;
+            return Enum.TryParse(messageResult.ToString(), true, out result) ? result : InstallerMessageBoxResult.None;
         }
     }
 }
