@@ -51,7 +51,7 @@ namespace SqlServerStandIn
                 {
                     client = _listener.AcceptTcpClient();
                 }
-                catch (Exception exception) when (exception is SocketException || exception is ObjectDisposedException)
+                catch (Exception exception) when (exception is SocketException || exception is ObjectDisposedException || exception is InvalidOperationException)
                 {
                     return;
                 }
