@@ -126,8 +126,10 @@ namespace SqlServerStandIn
                     Send(response);
                 }
             }
-            catch (IOException)
+            catch (Exception exception)
             {
+                // A broken or closed connection ends this client only.
+                Console.Error.WriteLine("SQL Server stand-in: connection closed: " + exception.Message);
             }
             finally
             {
