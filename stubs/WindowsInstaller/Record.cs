@@ -92,6 +92,9 @@ namespace Microsoft.Deployment.WindowsInstaller
             set { _fields[field] = value; }
         }
 
+        /// <summary>
+        /// The stand-in's record holds no engine handle to close.
+        /// </summary>
         public void Dispose()
         {
         }
