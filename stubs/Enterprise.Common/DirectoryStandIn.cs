@@ -126,9 +126,10 @@ namespace Enterprise.Common.ActiveDirectory
         {
             var distinguishedName = ldapPath.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase) ? ldapPath.Substring(7) : ldapPath;
             StoredEntry entry;
-            lock (DirectoryStandIn.Entries)
+            var entries = DirectoryStandIn.Entries;
+            lock (entries)
             {
-                if (!DirectoryStandIn.Entries.TryGetValue(distinguishedName, out entry))
+                if (!entries.TryGetValue(distinguishedName, out entry))
                 {
                     throw new DirectoryServicesCOMException("There is no such object on the server: " + distinguishedName);
                 }
@@ -140,9 +141,10 @@ namespace Enterprise.Common.ActiveDirectory
         public IEnumerable<AdObjectInfo> GetGroupsFromAd(string groupName)
         {
             _logger.WriteInformation("Looking for the group " + groupName);
-            lock (DirectoryStandIn.Entries)
+            var entries = DirectoryStandIn.Entries;
+            lock (entries)
             {
-                return DirectoryStandIn.Entries.Values
+                return entries.Values
                     .Where(entry => entry.SchemaClassName == "group" && entry.Properties.TryGetValue("sAMAccountName", out var names) && names.Any(name => name.GetString().EqualsIgnoreCase(groupName)))
                     .Select(entry => new AdObjectInfo(entry.DistinguishedName))
                     .ToList();
@@ -209,16 +211,17 @@ namespace Enterprise.Common.ActiveDirectory
 
         public void CommitChanges()
         {
-            lock (DirectoryStandIn.Entries)
+            var entries = DirectoryStandIn.Entries;
+            lock (entries)
             {
                 if (_isNew)
                 {
-                    if (DirectoryStandIn.Entries.ContainsKey(_entry.DistinguishedName))
+                    if (entries.ContainsKey(_entry.DistinguishedName))
                     {
                         throw new DirectoryServicesCOMException("The object already exists: " + _entry.DistinguishedName);
                     }
 
-                    DirectoryStandIn.Entries.Add(_entry.DistinguishedName, _entry);
+                    entries.Add(_entry.DistinguishedName, _entry);
                     _isNew = false;
                 }
 

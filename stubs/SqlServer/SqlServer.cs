@@ -109,7 +109,8 @@ namespace SqlServerStandIn
 
                             break;
                         case SqlBatch:
-                            Execute(response, Encoding.Unicode.GetString(message, HeadersLength(message), message.Length - HeadersLength(message)), new Dictionary<string, object>(), false);
+                            var headersLength = HeadersLength(message);
+                            Execute(response, Encoding.Unicode.GetString(message, headersLength, message.Length - headersLength), new Dictionary<string, object>(), false);
                             break;
                         case Rpc:
                             ExecuteRpc(message, response);
