@@ -102,9 +102,9 @@ namespace Enterprise.Installation.CustomActions.ActionSteps {
 						RegistryValueElement(InstallationRegistryPath, registryValue.Key, registryValue.Value, RegistryValueKind.String))
 				.Concat(new[] {
 					new RegistryValueElement(RegistryPathExtensions.CombineRegistryPaths(InstallationRegistryPath, "Standalone"),
-						string.Empty, string.Empty, RegistryValueKind.Unknown),
+						string.Empty, string.Empty, RegistryValueKind.String),
 					new RegistryValueElement(RegistryPathExtensions.CombineRegistryPaths(InstallationRegistryPath, "NodeTypes"),
-						string.Empty, string.Empty, RegistryValueKind.Unknown),
+						string.Empty, string.Empty, RegistryValueKind.String),
 					new RegistryValueElement(InstallationRegistryPath, "UseCustomHelp", 1, RegistryValueKind.DWord),
 				});
 		}

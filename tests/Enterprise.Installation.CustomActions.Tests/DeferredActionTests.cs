@@ -3,11 +3,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Enterprise.Common.ActiveDirectory;
 using Enterprise.Common.Helpers;
+using Enterprise.Common.Logging;
 using Enterprise.Configuration.Subsets.DeploymentInformation;
 using Enterprise.Installation.CustomActions.ActionSteps;
 using Example;
 using Microsoft.Deployment.WindowsInstaller;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Enterprise.Installation.CustomActions.Tests
@@ -47,18 +50,39 @@ namespace Enterprise.Installation.CustomActions.Tests
             {
                 var bases = CreateFile(installation.DataDir, "bases", "sub", "base.dat");
                 var movedAssembly = CreateFile(installation.InstallDir, "Enterprise.Dlp.Interop.dll");
-                installation.SaveProperties();
+                RegistryHelper.LocalMachine32.DeleteSubKeyTree(DemoAdminConsole.RegistryPath, false);
+                using (var key = RegistryHelper.LocalMachine32.CreateSubKey(DemoAdminConsole.RegistryPath))
+                {
+                    key.SetValue("Version", "1.0.0");
+                }
 
-                // The console registration fails here: Mono refuses RegistryValueKind.Unknown.
-                Assert.Equal(ActionResult.UserExit, installation.RunDeferred("execute"));
+                // The security groups step fails after the console registration: a user holds one of the group names.
+                Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_DOMAIN", "DC=upgrade,DC=test");
+                try
+                {
+                    new DirectoryEntryFactory(new EmptyComponentLogger(), true, false).CreateDirectoryEntry("LDAP://CN=Users,DC=upgrade,DC=test")
+                        .Children.Add("CN=Demo Operators", "user").CommitChanges();
+                    installation.SaveProperties();
+
+                    Assert.Equal(ActionResult.UserExit, installation.RunDeferred("execute"));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("DIRECTORY_STANDIN_DOMAIN", null);
+                }
 
                 var log = installation.Log;
-                Assert.Equal(2, log.Split('\n').Count(line => line.StartsWith("User: The step DemoAdminConsoleRegistrationStep completed with an error")));
+                Assert.Equal(2, log.Split('\n').Count(line => line.StartsWith("User: The step DemoRegisterSecurityGroupsStep completed with an error")));
+                Assert.True(log.IndexOf("(START) rollback Example.DemoAdminConsoleRegistrationStep")
+                    < log.IndexOf("(START) rollback " + typeof(DeleteBasesFolderOnUpgradeOrRepairActionStep<IInstallerEnvironment, DemoActionProperties>)));
                 Assert.True(log.IndexOf("(START) rollback " + typeof(DeleteBasesFolderOnUpgradeOrRepairActionStep<IInstallerEnvironment, DemoActionProperties>))
                     < log.IndexOf("(START) rollback " + typeof(DeleteMovedAssembliesForUpgradeActionStep<IInstallerEnvironment, DemoActionProperties>)));
-                Assert.DoesNotContain("rollback Example.DemoAdminConsoleRegistrationStep", log);
+                Assert.DoesNotContain("rollback Example.DemoRegisterSecurityGroupsStep", log);
                 Assert.Equal("data", File.ReadAllText(bases));
                 Assert.True(File.Exists(movedAssembly));
+                Assert.Equal("1.0.0", ReadConsoleValue("Version"));
+                Assert.Null(ReadConsoleValue("NameString"));
+                RegistryHelper.LocalMachine32.DeleteSubKeyTree(DemoAdminConsole.RegistryPath);
             }
         }
 
@@ -92,49 +116,26 @@ namespace Enterprise.Installation.CustomActions.Tests
         }
 
         [Fact]
-        public void RollbackOfAnInstallDeletesTheAdminConsoleKeyTree()
+        public void InstallRegistersTheAdminConsoleAndItsRollbackDeletesTheKeyTree()
         {
             using (var installation = new TestInstallation().Feature("AdminConsole", InstallState.Absent, InstallState.Local))
             {
-                RegistryHelper.LocalMachine32.CreateSubKey(DemoAdminConsole.RegistryPath + @"\Standalone").Close();
                 installation.SaveProperties();
+
+                Assert.Equal(ActionResult.Success, installation.RunDeferred("execute"));
+                Assert.Equal("Demo Product Administration Console", ReadConsoleValue("NameString"));
+                Assert.Equal("2.1.300", ReadConsoleValue("Version"));
+                using (var key = RegistryHelper.LocalMachine32.OpenSubKey(DemoAdminConsole.RegistryPath))
+                {
+                    Assert.Equal(RegistryValueKind.DWord, key.GetValueKind("UseCustomHelp"));
+                    Assert.Equal(1, key.GetValue("UseCustomHelp"));
+                    Assert.Equal(string.Empty, key.OpenSubKey("Standalone").GetValue(string.Empty));
+                    Assert.Equal(string.Empty, key.OpenSubKey("NodeTypes").GetValue(string.Empty));
+                }
 
                 Assert.Equal(ActionResult.Success, installation.RunDeferred("rollback"));
                 Assert.Contains("(START) rollback Example.DemoAdminConsoleRegistrationStep", installation.Log);
                 Assert.Null(RegistryHelper.LocalMachine32.OpenSubKey(DemoAdminConsole.RegistryPath));
-            }
-        }
-
-        [Fact]
-        public void AdminConsoleRegistrationBacksUpThePreviousEntriesAndRestoresThemOnRollback()
-        {
-            using (var installation = new TestInstallation(Upgrade).Feature("AdminConsole", InstallState.Local, InstallState.Unknown))
-            {
-                RegistryHelper.LocalMachine32.DeleteSubKeyTree(DemoAdminConsole.RegistryPath, false);
-                using (var key = RegistryHelper.LocalMachine32.CreateSubKey(DemoAdminConsole.RegistryPath))
-                {
-                    key.SetValue("Version", "1.0.0");
-                }
-
-                var properties = installation.SaveProperties();
-
-                installation.Run(environment => () =>
-                {
-                    var step = new DemoAdminConsoleRegistrationStep();
-                    step.Initialize(new AggregatedActionStepEnvironment<IInstallerEnvironment, DemoActionProperties>(environment, properties));
-
-                    // Mono refuses the RegistryValueKind.Unknown entries after the string values are written.
-                    Assert.Throws<ArgumentException>(() => step.ExecuteAction());
-                    Assert.Equal("2.1.300", ReadConsoleValue("Version"));
-                    Assert.Contains("1.0.0", properties.PreviousProductRegistryEntries);
-
-                    step.RollbackAction();
-                    return ActionResult.Success;
-                });
-
-                Assert.Equal("1.0.0", ReadConsoleValue("Version"));
-                Assert.Null(ReadConsoleValue("NameString"));
-                RegistryHelper.LocalMachine32.DeleteSubKeyTree(DemoAdminConsole.RegistryPath);
             }
         }
 
