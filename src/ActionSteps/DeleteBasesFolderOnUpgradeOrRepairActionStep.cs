@@ -31,8 +31,8 @@ namespace Enterprise.Installation.CustomActions.ActionSteps {
 		{
 			base.Initialize(environment);
 
-			// A random folder name keeps backups from separate runs or steps from colliding.
-			string backupFolderPath = Path.Combine(Properties.TempFolder, Path.GetRandomFileName());
+			// A fixed name keeps the backup where the rollback and commit runs look, and apart from other such steps.
+			string backupFolderPath = Path.Combine(Properties.TempFolder, "DeletedBases_" + _basesRelativePath);
 			_backedUpFilesHolder = new BackedUpFilesHolder(backupFolderPath, InstallerEnvironment.Logger, "DeleteBasesFolderOnUpgradeOrRepairActionStep");
 			_basesFolderPath = Path.Combine(Properties.DataPath, _basesRelativePath);
 		}

@@ -20,7 +20,7 @@ namespace Enterprise.Installation.CustomActions.Tests
         private static readonly string[] Upgrade = { "REINSTALLMODE=vomus", "PREVIOUS_INSTALLED_VERSION=#16777216" };
 
         [Fact]
-        public void UpgradeRemovesBasesBootstrapAndMovedAssembliesAndCommitDiscardsTheMovedFiles()
+        public void UpgradeRemovesBasesBootstrapAndMovedAssembliesAndCommitDiscardsTheBackups()
         {
             using (var installation = new TestInstallation(Upgrade).Feature("Service", InstallState.Local, InstallState.Unknown))
             {
@@ -38,7 +38,7 @@ namespace Enterprise.Installation.CustomActions.Tests
                 Assert.Contains("(FINISH) execute " + typeof(DeleteBasesFolderOnUpgradeOrRepairActionStep<IInstallerEnvironment, DemoActionProperties>), installation.Log);
 
                 Assert.Equal(ActionResult.Success, installation.RunDeferred("commit"));
-                Assert.False(Directory.Exists(Path.Combine(properties.TempFolder, "DeletedFiles")));
+                Assert.Empty(Directory.GetFileSystemEntries(properties.TempFolder));
             }
         }
 
@@ -211,25 +211,20 @@ namespace Enterprise.Installation.CustomActions.Tests
         }
 
         [Fact]
-        public void CommitDiscardsTheBasesBackup()
+        public void RollbackRunRestoresTheBasesFolderAndTheMovedAssemblies()
         {
             using (var installation = new TestInstallation(Upgrade).Feature("Service", InstallState.Local, InstallState.Unknown))
             {
-                CreateFile(installation.DataDir, "bases", "base.dat");
+                var bases = CreateFile(installation.DataDir, "bases", "sub", "base.dat");
+                var movedAssembly = CreateFile(installation.InstallDir, "Enterprise.Dlp.Interop.dll");
                 var properties = installation.SaveProperties();
+                Assert.Equal(ActionResult.Success, installation.RunDeferred("execute"));
+                Assert.False(File.Exists(bases));
 
-                installation.Run(environment => () =>
-                {
-                    var step = new DeleteBasesFolderOnUpgradeOrRepairActionStep<IInstallerEnvironment, DemoActionProperties>(DemoAggregatedAction.BasesFolder);
-                    step.Initialize(new AggregatedActionStepEnvironment<IInstallerEnvironment, DemoActionProperties>(environment, properties));
-                    step.ExecuteAction();
-                    Assert.Single(Directory.GetDirectories(properties.TempFolder));
-                    step.CommitAction();
-                    return ActionResult.Success;
-                });
-
-                Assert.Empty(Directory.GetDirectories(properties.TempFolder));
-                Assert.False(Directory.Exists(Path.Combine(installation.DataDir, "bases")));
+                Assert.Equal(ActionResult.Success, installation.RunDeferred("rollback"));
+                Assert.Equal("data", File.ReadAllText(bases));
+                Assert.True(File.Exists(movedAssembly));
+                Assert.Empty(Directory.GetDirectories(properties.TempFolder, "DeletedBases*"));
             }
         }
 
