@@ -18,10 +18,9 @@ namespace Enterprise.Installation.CustomActions.Actions
 				{
 					var formResult = new SelectSqlServerForm(new UiResourceManager(InstallerEnvironment.Session),
 						SqlHelper.GetSqlServers());
-					// The stored name is always "server\instance", so an empty instance name still
-					// leaves a trailing backslash.
+					// A default instance has an empty instance name and is stored as the server name alone.
 					formResult.RetrieveServer((server) =>
-						SessionManager.SqlServerName = server.ServerName + "\\" + server.InstanceName, owner);
+						SessionManager.SqlServerName = string.IsNullOrEmpty(server.InstanceName) ? server.ServerName : server.ServerName + "\\" + server.InstanceName, owner);
 					return formResult;
                 });
 			return ActionResult.Success;
