@@ -53,6 +53,12 @@ namespace SqlServerStandIn
         public Login Login { get; set; }
 
         public string Database { get; set; }
+
+        /// <summary>
+        /// Whether the request ran a USE, which SQL Server answers with the database-change notice even when the
+        /// database stays the same.
+        /// </summary>
+        public bool UsedDatabase { get; set; }
     }
 
     internal sealed class QueryResult
@@ -159,6 +165,7 @@ namespace SqlServerStandIn
             }
 
             session.Database = database.Name;
+            session.UsedDatabase = true;
             return null;
         }
 

@@ -68,6 +68,7 @@ namespace SqlServerStandIn
     {
         private const byte PreLogin = 0x12, Login7 = 0x10, SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, TabularResult = 0x04;
         private const ushort DoneCount = 0x10, DoneError = 0x02, DoneAttention = 0x20;
+        private const byte ResetConnection = 0x08, ResetConnectionSkipTransaction = 0x10;
         private const string ServerName = "STANDIN";
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
@@ -77,6 +78,7 @@ namespace SqlServerStandIn
         private readonly Catalogue _catalogue;
         private readonly SessionState _session = new SessionState();
         private int _packetSize = 4096;
+        private string _loginDatabase;
 
         public TdsConnection(TcpClient client, Version version, Catalogue catalogue)
         {
@@ -90,11 +92,17 @@ namespace SqlServerStandIn
         {
             try
             {
-                byte type;
+                byte type, status;
                 byte[] message;
-                while (ReadMessage(out type, out message))
+                while (ReadMessage(out type, out status, out message))
                 {
                     var response = new TokenWriter();
+                    // The reset bits, set when a pooled connection is reused, bring the session back to its state after login.
+                    if ((status & (ResetConnection | ResetConnectionSkipTransaction)) != 0)
+                    {
+                        _session.Database = _loginDatabase;
+                    }
+
                     switch (type)
                     {
                         case PreLogin:
@@ -143,11 +151,12 @@ namespace SqlServerStandIn
             return BitConverter.ToInt32(message, 0);
         }
 
-        private bool ReadMessage(out byte type, out byte[] message)
+        private bool ReadMessage(out byte type, out byte status, out byte[] message)
         {
             var body = new MemoryStream();
             var header = new byte[8];
             type = 0;
+            status = 0;
             do
             {
                 if (!ReadExactly(header))
@@ -156,6 +165,7 @@ namespace SqlServerStandIn
                     return false;
                 }
 
+                status = body.Length == 0 ? header[1] : status;
                 type = header[0];
                 var payload = new byte[((header[2] << 8) | header[3]) - 8];
                 if (!ReadExactly(payload))
@@ -262,6 +272,7 @@ namespace SqlServerStandIn
                 return false;
             }
 
+            _loginDatabase = _session.Database;
             response.EnvChange(1, _session.Database, "master");
             response.Byte(0xE3).UShort(8).Byte(7).Byte((byte)Collation.Length).Bytes(Collation).Byte(0);
             response.EnvChange(4, _packetSize.ToString(), "4096");
@@ -322,8 +333,9 @@ namespace SqlServerStandIn
             try
             {
                 var previousDatabase = _session.Database;
+                _session.UsedDatabase = false;
                 var value = _catalogue.Execute(sql, parameters, _session);
-                if (_session.Database != previousDatabase)
+                if (_session.UsedDatabase)
                 {
                     response.EnvChange(1, _session.Database, previousDatabase);
                     response.Info(5701, $"Changed database context to '{_session.Database}'.");

@@ -132,10 +132,19 @@ namespace Enterprise.Installation.CustomActions.Tests
         {
             using (var server = StartServer())
             {
-                Sql(server, "create database Shared", "use Shared", "create user plain for login plain", "grant create table to plain");
+                server.Catalogue.AddLogin("granted", "Pa55word", false);
+                Sql(server, "create database Shared", "use Shared", "create user plain for login plain", "grant create table to plain",
+                    "create user granted for login granted", "grant create table, control, create xml schema collection to granted");
                 var resourceProvider = new StringsResourceProvider(System.Globalization.CultureInfo.InvariantCulture);
                 var serverName = "127.0.0.1," + server.Port;
                 string message;
+
+                // The second check reuses the pooled connection that the first one left in Shared.
+                foreach (var attempt in new[] { 1, 2 })
+                {
+                    Assert.True(SqlHelper.CheckAccountSqlPermissions("Shared", serverName, "Integrated Security=false;User ID=granted;Password=Pa55word;", resourceProvider,
+                        Credentials.CreateEmptyCredentials(), new Enterprise.Common.Logging.EmptyComponentLogger(), out message), message);
+                }
 
                 Assert.True(SqlHelper.CheckAccountSqlPermissions("Missing", serverName, Plain, resourceProvider, Credentials.CreateEmptyCredentials(), new Enterprise.Common.Logging.EmptyComponentLogger(), out message));
                 Assert.False(SqlHelper.CheckAccountSqlPermissions("Shared", serverName, Plain, resourceProvider, Credentials.CreateEmptyCredentials(), new Enterprise.Common.Logging.EmptyComponentLogger(), out message));
