@@ -160,9 +160,9 @@ namespace Microsoft.Deployment.WindowsInstaller
         private MessageResult Ask(string text, MessageResult[] choices)
         {
             Console.WriteLine(text);
-            Console.WriteLine("[" + string.Join("/", choices) + "]?");
             while (true)
             {
+                Console.WriteLine("[" + string.Join("/", choices) + "]?");
                 MessageResult answer;
                 if (Answers.Count > 0)
                 {
@@ -185,6 +185,8 @@ namespace Microsoft.Deployment.WindowsInstaller
                 {
                     return answer;
                 }
+
+                Console.WriteLine("'" + line.Trim() + "' is not one of this box's buttons.");
             }
         }
 
