@@ -115,16 +115,16 @@ namespace Enterprise.Installation.CustomActions
         public string ServiceAccountSamCompatibleNameFromThePointOfViewOfSqlServer { get; set; }
 
         /// <summary>
-        /// Zero, the default, gives the invariant culture through CultureInfo(int).
+        /// Zero, the default, gives the invariant culture.
         /// </summary>
         public int CultureCode { get; set; }
 
         [XmlIgnore]
         public CultureInfo Culture
         {
-            // A new CultureInfo is created on each read; an unknown code throws
+            // Other codes get a new CultureInfo on each read; an unknown code throws
             // CultureNotFoundException.
-            get { return new CultureInfo(CultureCode); }
+            get { return CultureCode == 0 ? CultureInfo.InvariantCulture : new CultureInfo(CultureCode); }
         }
 
         public static Version UnknownVersion

@@ -16,8 +16,14 @@ namespace Enterprise.Installation.CustomActions
                 return;
             }
 
-            parentKey.DeleteSubKeyTree(subKey);
-            subKeyToCheck.Close();
+            try
+            {
+                parentKey.DeleteSubKeyTree(subKey);
+            }
+            finally
+            {
+                subKeyToCheck.Close();
+            }
         }
     }
 }

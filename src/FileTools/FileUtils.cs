@@ -44,8 +44,9 @@ namespace Enterprise.Installation.CustomActions.FileTools
 				ExecuteAction(() =>
 				{
 					// Both roots end with a separator so that "C:\A" does not match the prefix of
-					// "C:\AB"; for example "C:\A\x.txt" moved to "C:\B" becomes "C:\B\x.txt".
-					var destinationPath = fileSystemInfoLocal.FullName.Replace(GetDirectoryNameEndingWithSeparator(source.FullName), GetDirectoryNameEndingWithSeparator(destination.FullName));
+					// "C:\AB"; for example "C:\A\x.txt" moved to "C:\B" becomes "C:\B\x.txt". A directory's
+					// own path gets one too, so that the root "C:\A" itself becomes "C:\B\".
+					var destinationPath = (fileSystemInfoLocal is DirectoryInfo ? GetDirectoryNameEndingWithSeparator(fileSystemInfoLocal.FullName) : fileSystemInfoLocal.FullName).Replace(GetDirectoryNameEndingWithSeparator(source.FullName), GetDirectoryNameEndingWithSeparator(destination.FullName));
 					
 					if (fileSystemInfoLocal is DirectoryInfo)
 					{

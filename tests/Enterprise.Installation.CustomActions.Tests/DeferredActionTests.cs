@@ -211,6 +211,18 @@ namespace Enterprise.Installation.CustomActions.Tests
         }
 
         [Fact]
+        public void PropertiesWithoutACultureCodeRunWithTheInvariantCulture()
+        {
+            using (var installation = new TestInstallation())
+            {
+                installation.SaveProperties();
+                installation.Session["AGGREGATED_ACTION_PROPERTIES"] = installation.Session["AGGREGATED_ACTION_PROPERTIES"].Replace("<CultureCode>1033</CultureCode>", string.Empty);
+
+                Assert.Equal(ActionResult.Success, installation.RunDeferred("execute"));
+            }
+        }
+
+        [Fact]
         public void RollbackRunRestoresTheBasesFolderAndTheMovedAssemblies()
         {
             using (var installation = new TestInstallation(Upgrade).Feature("Service", InstallState.Local, InstallState.Unknown))
