@@ -24,7 +24,7 @@ namespace Enterprise.Installation.CustomActions
 
         public string ComponentId
         {
-            get { return "Installer"; }
+            get { return Constants.InstallerComponentId; }
         }
 
         public void Write(EventSeverity severity, string eventMessage)

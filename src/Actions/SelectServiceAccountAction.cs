@@ -22,7 +22,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 			SelectActiveDirectoryObjectHelper.SelectUser(
 				adObjectPicker,
 				(user) => SessionManager.ServiceAccountNameFromUi = user.UserPrincipalName,
-				"msiexec",
+				Constants.MsiProcessName,
 				SessionManager.ProductName);
 			return ActionResult.Success;
 		}

@@ -20,7 +20,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 			SelectActiveDirectoryObjectHelper.SelectUser(
 				adObjectPicker,
 				(user) => SessionManager.SqlAccountFromUi = user.UserPrincipalName,
-				"msiexec",
+				Constants.MsiProcessName,
 				SessionManager.ProductName);
 			return ActionResult.Success;
 		}

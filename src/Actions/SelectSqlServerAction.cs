@@ -13,7 +13,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 		protected override ActionResult ExecuteAction()
 		{
 			FormHelper.Show<SelectSqlServerForm>(
-				"msiexec", SessionManager.ProductName,
+				Constants.MsiProcessName, SessionManager.ProductName,
 				(owner) =>
 				{
 					var formResult = new SelectSqlServerForm(new UiResourceManager(InstallerEnvironment.Session),

@@ -1,5 +1,6 @@
 using Enterprise.Common;
 using Enterprise.Common.Helpers;
+using Enterprise.Installation.CustomActions.ActionSteps;
 using Microsoft.Deployment.WindowsInstaller;
 
 namespace Enterprise.Installation.CustomActions.Actions
@@ -13,7 +14,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 		protected override ActionResult ExecuteAction()
 		{
 			// Opens the 32-bit view of the local machine registry for writing.
-			using (var pluginsKey = RegistryHelper.LocalMachine32.OpenSubKey("SOFTWARE\\DaldarioLab\\Components\\34\\Products", true))
+			using (var pluginsKey = RegistryHelper.LocalMachine32.OpenSubKey(SolvenoRegistryKeys.PluginsPath, true))
 			{
 				SafeRegistryKeyTreeDeleter.Delete(pluginsKey, SolvenoPluginName);
 			}
