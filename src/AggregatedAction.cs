@@ -243,16 +243,13 @@ namespace Enterprise.Installation.CustomActions
                 // do execute
                 do
                 {
-                    // The loop variable is copied for the closure, keeping each repeat bound to
-                    // this step.
-                    var innerStep = step;
                     actionResult = ExceptionHandling.CriticalExceptionSafeHandle(
                         () =>
                         {
                             // The progress text is re-sent on each attempt, so a repeated step
                             // shows its description again.
-                            InstallerEnvironment.Session.SetProgressMessage(descriptionGetter.Invoke(innerStep));
-                            return InvokeStep(innerStep, executeStep);
+                            InstallerEnvironment.Session.SetProgressMessage(descriptionGetter.Invoke(step));
+                            return InvokeStep(step, executeStep);
                         },
                         exception => ProcessActionStepException(
                             stepProcessingMessage,

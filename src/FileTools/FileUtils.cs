@@ -38,19 +38,16 @@ namespace Enterprise.Installation.CustomActions.FileTools
 			{
 				MakeWritable(fileSystemInfo, fileOperationExceptionHandlingPolicy);
 
-                // Each callback gets its own copy of the current item.
-                FileSystemInfo fileSystemInfoLocal = fileSystemInfo;
-
 				ExecuteAction(() =>
 				{
 					// Both roots end with a separator so that "C:\A" does not match the prefix of
 					// "C:\AB"; for example "C:\A\x.txt" moved to "C:\B" becomes "C:\B\x.txt". A directory's
 					// own path gets one too, so that the root "C:\A" itself becomes "C:\B\".
-					var destinationPath = (fileSystemInfoLocal is DirectoryInfo ? GetDirectoryNameEndingWithSeparator(fileSystemInfoLocal.FullName) : fileSystemInfoLocal.FullName).Replace(GetDirectoryNameEndingWithSeparator(source.FullName), GetDirectoryNameEndingWithSeparator(destination.FullName));
+					var destinationPath = (fileSystemInfo is DirectoryInfo ? GetDirectoryNameEndingWithSeparator(fileSystemInfo.FullName) : fileSystemInfo.FullName).Replace(GetDirectoryNameEndingWithSeparator(source.FullName), GetDirectoryNameEndingWithSeparator(destination.FullName));
 					
-					if (fileSystemInfoLocal is DirectoryInfo)
+					if (fileSystemInfo is DirectoryInfo)
 					{
-						DirectoryInfo directoryInfo = fileSystemInfoLocal as DirectoryInfo;
+						DirectoryInfo directoryInfo = fileSystemInfo as DirectoryInfo;
 						Directory.CreateDirectory(destinationPath);
 
 						// A directory that still has subdirectories is kept; a subdirectory left
@@ -63,23 +60,23 @@ namespace Enterprise.Installation.CustomActions.FileTools
 						return;
 					}
 
-					if (fileSystemInfoLocal is FileInfo)
+					if (fileSystemInfo is FileInfo)
 					{
-						FileInfo fileInfo = fileSystemInfoLocal as FileInfo;
+						FileInfo fileInfo = fileSystemInfo as FileInfo;
 						Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
 						// CopyTo without overwrite throws if the destination file already exists,
 						// and the error handler then decides.
 						fileInfo.CopyTo(destinationPath);
-						DeleteForce(fileSystemInfoLocal.FullName, fileOperationExceptionHandlingPolicy);
+						DeleteForce(fileSystemInfo.FullName, fileOperationExceptionHandlingPolicy);
 						return;
 					}
 
-					throw new InvalidOperationException("Unknown FileSystemInfo: " + fileSystemInfoLocal);
+					throw new InvalidOperationException("Unknown FileSystemInfo: " + fileSystemInfo);
 				},
 				exception =>
 				{
 					// Every failure is logged before the policy decides whether to rethrow.
-					logger.WriteError("Error when processing file: " + fileSystemInfoLocal.FullName);
+					logger.WriteError("Error when processing file: " + fileSystemInfo.FullName);
 					logger.WriteException(exception);
 					return fileOperationExceptionHandlingPolicy;
 				});
