@@ -62,7 +62,7 @@ namespace Enterprise.Installation.CustomActions
             InitializeActionSteps();
 
             // The state comes from the installer run mode, not from the deserialized data, because
-            // line 86 overwrites it.
+            // InitializeActionStepProperties overwrites it.
             switch (ActionStepProperties.InstallationState)
             {
                 case InstallationState.Execute:

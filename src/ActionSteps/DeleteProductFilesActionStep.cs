@@ -41,8 +41,7 @@ namespace Enterprise.Installation.CustomActions.ActionSteps {
 
 		public override void Initialize(AggregatedActionStepEnvironment<TInstallerEnvironment, TProperties> environment) {
 			base.Initialize(environment);
-			// The same fixed folder is used on every run, unlike the random backup folder for
-			// bases.
+			// The same fixed folder is used on every run.
 			_tempDirectory = Path.Combine(Properties.TempFolder, "DeletedFiles" + Path.DirectorySeparatorChar);
 			Directory.CreateDirectory(_tempDirectory);
 		}
