@@ -42,9 +42,9 @@ namespace Enterprise.Installation.CustomActions
             where TProperties : CommonActionProperties
         {
             var provider = new NullableTypesSupportingXmlSerializersProvider(new StoredXmlSerializersProvider("StoredSerializers"));
-            var installationProgressConsumer = sessionManager.GetSilentInstallationSafely<TProperties>(provider);
+            var isSilentInstallation = sessionManager.GetSilentInstallationSafely<TProperties>(provider);
 
-            if (installationProgressConsumer)
+            if (isSilentInstallation)
             {
                 var logger = CreateLogger(session);
                 IInstallationProgressConsumer wrapper = new InstallationProgressConsumerWrapper(_serviceProvider.GetService<IInstallationProgressConsumer>(), logger);

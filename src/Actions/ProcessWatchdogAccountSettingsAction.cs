@@ -81,7 +81,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 		/// When no server login is found for the account, its SAM-compatible name is used and the
 		/// check passes without testing permissions.
 		/// </summary>
-		private bool IsSqlCheckPassed(out string databaseCredential, out string errorMessage)
+		private bool IsSqlCheckPassed(out string databaseAccountSamCompatibleName, out string errorMessage)
 		{
 			errorMessage = String.Empty;
 			bool isSqlServerLoginFound = SqlHelper.TryGetSqlServerLoginForAccount(
@@ -89,11 +89,11 @@ namespace Enterprise.Installation.CustomActions.Actions
 				SessionManager.SqlAdditionalConnectionParameters,
 				InstallerEnvironment.ResourceProvider,
 				Credentials.CreateSqlAccessCredentials(SessionManager.ServiceAccount.GetNetworkCredential()),
-				out databaseCredential, out errorMessage);
+				out databaseAccountSamCompatibleName, out errorMessage);
 
 			if (!isSqlServerLoginFound)
 			{
-				databaseCredential = SessionManager.ServiceAccount.GetSamCompatibleName();
+				databaseAccountSamCompatibleName = SessionManager.ServiceAccount.GetSamCompatibleName();
 				return true;
 			}
 

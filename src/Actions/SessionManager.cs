@@ -33,7 +33,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 		private const string SqlConnectionDataKey = "SQL_CONNECTION_DATA";
 		private const string SqlConnectionOkKey = "CHECK_SQL_CONNECTION";
 
-		private const string SqlAdditionalParameters = "SQL_ADDITIONAL_PARAMETERS";
+		private const string SqlAdditionalParametersKey = "SQL_ADDITIONAL_PARAMETERS";
 		private const string AdminConsoleMutexNameKey = "ADMIN_CONSOLE_MUTEX_NAME";
 		private const string AdminConsoleStartedErrorDlgTextKey = "ADMIN_CONSOLE_STARTED_ERROR_DLG_TEXT";
 		private const string ServiceAccountTypeFromUiKey = "SERVICE_ACCOUNT_DLG_USER_TYPE";
@@ -141,7 +141,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 		{
 			get
 			{
-				return GetInNotScheduledRunMode(SqlAdditionalParameters);
+				return GetInNotScheduledRunMode(SqlAdditionalParametersKey);
 			}
 		}
 
