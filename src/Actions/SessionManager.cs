@@ -98,7 +98,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 		}
 		public InstallerBool IsChangeAccountUserTypeDisabled
 		{
-			get { return (InstallerBool)GetInNotScheduledRunMode(IsChangeAccountUserTypeDisabledKey); }
+			get { return GetInNotScheduledRunMode(IsChangeAccountUserTypeDisabledKey); }
 			set
 			{
 				AssertNotScheduledInstallRunMode();
@@ -292,7 +292,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 
 		internal InstallerBool IsServiceAccountAcceptable
 		{
-			get { return (InstallerBool)GetInNotScheduledRunMode(IsServiceAccountAcceptableKey); }
+			get { return GetInNotScheduledRunMode(IsServiceAccountAcceptableKey); }
 			set
 			{
 				AssertNotScheduledInstallRunMode();
