@@ -245,7 +245,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 			Credentials credential,
 			out string errorMessage)
 		{
-			string failoverPartner = string.Empty;
+			string fullErrorInfo = string.Empty;
 			if (SqlHelper.CheckConnection(
 				sqlConnectionSettings.SqlServerName,
 				sqlConnectionSettings.DatabaseName,
@@ -254,7 +254,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 				InstallerEnvironment.ResourceProvider,
 				InstallerEnvironment.Logger,
 				out errorMessage,
-				out failoverPartner,
+				out fullErrorInfo,
 				PerformAdditionalDatabaseConnectionChecks,
 				sqlConnectionSettings.FailoverPartner))
 			{
@@ -263,7 +263,7 @@ namespace Enterprise.Installation.CustomActions.Actions
 			}
 
 			SessionManager.IsSqlConnectionOk = false;
-			InstallerEnvironment.Logger.WriteInformation(failoverPartner);
+			InstallerEnvironment.Logger.WriteInformation(fullErrorInfo);
 			return false;
 		}
 
@@ -288,10 +288,10 @@ namespace Enterprise.Installation.CustomActions.Actions
 		private SqlConnectionData CreateSqlConnectionData(string serverName, string databaseName,
 			NetworkCredential credential, string additionalConnectionParameters)
 		{
-			SqlConnectionData sqlConnection;
+			SqlConnectionData sqlConnectionData;
 			if (SessionManager.SqlAccountTypeFromUi == SqlAccountType.UserAccount)
 			{
-				sqlConnection = new SqlConnectionData
+				sqlConnectionData = new SqlConnectionData
 				{
 					AccountType = SessionManager.SqlAccountTypeFromUi,
 					ServerName = serverName,
@@ -302,15 +302,15 @@ namespace Enterprise.Installation.CustomActions.Actions
 			}
 			else
 			{
-				sqlConnection = SqlConnectionData.Create();
-				sqlConnection.AccountType = SessionManager.SqlAccountTypeFromUi;
-				sqlConnection.ServerName = serverName;
+				sqlConnectionData = SqlConnectionData.Create();
+				sqlConnectionData.AccountType = SessionManager.SqlAccountTypeFromUi;
+				sqlConnectionData.ServerName = serverName;
 			}
 
-			sqlConnection.DatabaseName = databaseName;
-			sqlConnection.AdditionalConnectionParameters = additionalConnectionParameters;
+			sqlConnectionData.DatabaseName = databaseName;
+			sqlConnectionData.AdditionalConnectionParameters = additionalConnectionParameters;
 
-			return sqlConnection;
+			return sqlConnectionData;
 		}
 
 		private static bool IsLocalServerNameAliasUsedInSqlServerName(string sqlServerName)

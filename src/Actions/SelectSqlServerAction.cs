@@ -16,12 +16,12 @@ namespace Enterprise.Installation.CustomActions.Actions
 				Constants.MsiProcessName, SessionManager.ProductName,
 				(owner) =>
 				{
-					var formResult = new SelectSqlServerForm(new UiResourceManager(InstallerEnvironment.Session),
+					var form = new SelectSqlServerForm(new UiResourceManager(InstallerEnvironment.Session),
 						SqlHelper.GetSqlServers());
 					// A default instance has an empty instance name and is stored as the server name alone.
-					formResult.RetrieveServer((server) =>
+					form.RetrieveServer((server) =>
 						SessionManager.SqlServerName = string.IsNullOrEmpty(server.InstanceName) ? server.ServerName : server.ServerName + "\\" + server.InstanceName, owner);
-					return formResult;
+					return form;
                 });
 			return ActionResult.Success;
 		}

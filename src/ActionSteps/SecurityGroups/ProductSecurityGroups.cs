@@ -98,13 +98,13 @@ namespace Enterprise.Installation.CustomActions.ActionSteps.SecurityGroups
         {
             try
             {
-                var operativeGroupsDescriptionObject = GetProductSecurityGroups();
+                var productSecurityGroups = GetProductSecurityGroups();
 
                 // Each group is looked up first and created only if absent, so reruns reuse
                 // existing groups.
-                using (var administratorsGroup = GetOrCreateGroup(operativeGroupsDescriptionObject.ProductAdministratorsGroupName))
-                    using (var avOperatorsGroup = GetOrCreateGroup(operativeGroupsDescriptionObject.AvOperatorsGroupName))
-                        using (var avSecurityOfficersGroup = GetOrCreateGroup(operativeGroupsDescriptionObject.AvSecurityOfficersGroupName))
+                using (var administratorsGroup = GetOrCreateGroup(productSecurityGroups.ProductAdministratorsGroupName))
+                    using (var avOperatorsGroup = GetOrCreateGroup(productSecurityGroups.AvOperatorsGroupName))
+                        using (var avSecurityOfficersGroup = GetOrCreateGroup(productSecurityGroups.AvSecurityOfficersGroupName))
                 {
                     // Membership and managedBy changes below look groups up by name, so a group
                     // just created must be visible before they run.
